@@ -9,7 +9,7 @@ public static class GameHost
 {
     public const string LobbyScene = "Airport";
     public const string MapScene = "Level_0";
-    public const float SegmentSpacing = 400f;
+    private const float SegmentSpacing = 400f;
 
     // Sets the game root, boots into the lobby and loads the plug-in as the loader does: a
     // manager object kept across loads, with Plugin added to it.
