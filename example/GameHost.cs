@@ -13,13 +13,13 @@ public static class GameHost
 
     // Sets the game root, boots into the lobby and loads the plug-in as the loader does: a
     // manager object kept across loads, with Plugin added to it.
-    public static Plugin Boot(string gameRoot)
+    public static void Boot(string gameRoot)
     {
         Paths.GameRootPath = gameRoot;
         LoadLobby();
         var manager = new GameObject("BepInEx_Manager");
         Object.DontDestroyOnLoad(manager);
-        return manager.AddComponent<Plugin>();
+        manager.AddComponent<Plugin>();
     }
 
     // The lobby: a main camera and no map.

@@ -138,7 +138,7 @@ public class JobTests
         h.Frame(KeyCode.F1);
         string txt = File.ReadAllText(Path.Combine(h.Reports, "clown_luggage_" + Today + ".txt"));
         string json = File.ReadAllText(Path.Combine(h.Reports, "clown_luggage_" + Today + ".json"));
-        Assert.Contains("小丑行李 #2:\r\n  位置: 第3段·雪山(冰刺)\r\n  状态: 已打开".Replace("\r\n", Environment.NewLine), txt);
+        Assert.Contains(string.Join(Environment.NewLine, "小丑行李 #2:", "  位置: 第3段·雪山(冰刺)", "  状态: 已打开"), txt);
         Assert.Equal(json, File.ReadAllText(Path.Combine(h.Reports, "latest.json")));
         var doc = JsonDocument.Parse(json).RootElement;
         Assert.Equal(2, doc.GetProperty("num").GetInt32());
