@@ -26,7 +26,7 @@ public static class GameHost
     public static void LoadLobby()
     {
         SceneManager.LoadScene(LobbyScene, LoadSceneMode.Single);
-        Put<Camera>("Main Camera", null, 0, 60, -300);
+        AddCamera();
     }
 
     // Loads the map scene with an initialised MapHandler over one segment a biome, spaced along
@@ -34,7 +34,7 @@ public static class GameHost
     public static MapHandler LoadMap(Biome.BiomeType[] biomes, params string[] titles)
     {
         SceneManager.LoadScene(MapScene, LoadSceneMode.Single);
-        Put<Camera>("Main Camera", null, 0, 60, -300);
+        AddCamera();
         var map = Put<MapHandler>("MapHandler", null, 0, 0, 0);
         map.segments = biomes.Select((b, i) => new MapHandler.MapSegment
         {
@@ -48,6 +48,12 @@ public static class GameHost
                 titles.Select(t => new MountainProgressHandler.ProgressPoint { title = t }).ToArray();
         }
         return map;
+    }
+
+    // Every scene gets the same fixed camera, behind the map's start and looking along +z.
+    private static void AddCamera()
+    {
+        Put<Camera>("Main Camera", null, 0, 60, -300);
     }
 
     public static GameObject Put(string name, GameObject parent, float x, float y, float z)
