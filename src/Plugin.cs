@@ -1119,6 +1119,7 @@ public class Plugin : BaseUnityPlugin
         // missing handler or empty list retries on the next scan.
         if (_climbLoaded && ReferenceEquals(_mphMap, map)) return;
         _mphMap = map;
+        _climbLoaded = false;
         if (map == null) { _climbLoaded = false; _climbNames.Clear(); return; }
         try
         {

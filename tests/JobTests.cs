@@ -167,6 +167,12 @@ public class JobTests
         h.Frame();
         h.Frame(KeyCode.LeftControl, KeyCode.F1);
         Assert.Contains("今日: 雪山，海岸，雾沼（3段）", h.Panel);
+
+        // A handler that comes up after the first scan of a later map is still read.
+        GameHost.Put<MountainProgressHandler>("MountainProgress", null, 0, 0, 0).progressPoints =
+            new[] { "Beach", "Snow", "Swamp" }.Select(t => new MountainProgressHandler.ProgressPoint { title = t }).ToArray();
+        h.Wait(5);
+        Assert.Contains("今日: 海岸，雪山，雾沼（3段）", h.Panel);
     }
 
     [Fact]
