@@ -1916,7 +1916,7 @@ public class Plugin : BaseUnityPlugin
             }
             // 确定性优先级：已知名字 > Default > 任意
             var known = biome == (int)Biome.BiomeType.Mesa ? MesaKnownVariants : RootsKnownVariants;
-            foreach (var cn in cands) if (known.Contains(cn)) return CleanVariant(biome, cn);
+            foreach (var cn in cands) if (known.Contains(CleanVariant(biome, cn))) return CleanVariant(biome, cn);
             foreach (var cn in cands) if (cn.Equals("Default", StringComparison.Ordinal)) return CleanVariant(biome, cn);
             if (cands.Count == 0) return null;
             return CleanVariant(biome, cands[0]);

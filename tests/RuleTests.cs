@@ -217,16 +217,19 @@ public class RuleTests
     public void Variants_MesaAndRootsNamesCleaned_KnownNameWins_InactiveSegmentReadBySwitch()
     {
         using var h = new Host();
-        var b = new[] { Biome.BiomeType.Mesa, Biome.BiomeType.Roots, Biome.BiomeType.Mesa, Biome.BiomeType.Roots };
-        var s = LoadMap(b, "Mesa", "Roots", "Mesa", "Roots").segments.Select(x => x.segmentParent).ToArray();
+        var b = new[] { Biome.BiomeType.Mesa, Biome.BiomeType.Roots, Biome.BiomeType.Mesa, Biome.BiomeType.Roots, Biome.BiomeType.Roots };
+        var s = LoadMap(b, "Mesa", "Roots", "Mesa", "Roots", "Roots").segments.Select(x => x.segmentParent).ToArray();
         Variant<VariantObject>(s[0], "NoVariant", true);
         s[0].SetActive(false);
         Variant<VariantObject>(s[1], "deep-woods", true);
         Variant<VariantObject>(s[2], "Oddity", true);
         Variant<VariantObject>(s[2], "TumblerHell", true);
         Variant<VariantObject>(s[3], "Redwoods Variant", true);
+        // Known by its cleaned name.
+        Variant<VariantObject>(s[4], "Oddity", true);
+        Variant<VariantObject>(s[4], "Redwoods Clearcut", true);
         h.Frame(KeyCode.F1);
-        Assert.Contains("今日: 方山(默认)，森林(幽深密林)，方山(风滚草地狱)，森林（4段）", h.Panel);
+        Assert.Contains("今日: 方山(默认)，森林(幽深密林)，方山(风滚草地狱)，森林，森林(皆伐菌原)（5段）", h.Panel);
     }
 
     // ----- beams -----
