@@ -209,8 +209,7 @@ public class Plugin : BaseUnityPlugin
                 bool keep = false;
                 try
                 {
-                    int b = (int)seg.biome;
-                    keep = b == (int)Biome.BiomeType.Alpine || b == (int)Biome.BiomeType.Mesa;
+                    keep = seg.biome == Biome.BiomeType.Alpine || seg.biome == Biome.BiomeType.Mesa;
                 }
                 catch { }
                 if (keep) segRoots.Add(seg.segmentParent);
@@ -663,8 +662,8 @@ public class Plugin : BaseUnityPlugin
         foreach (var seg in map.segments)
         {
             if (seg == null) continue;
-            // Biome 8 is the swamp/gloom biome, the same number FindGloomSegmentRoot uses.
-            bool keep = !_swampOnly.Value || ((int)seg.biome == 8);
+            // Swamp (biome 8) is the swamp/gloom biome, the one FindGloomSegmentRoot looks for.
+            bool keep = !_swampOnly.Value || seg.biome == Biome.BiomeType.Swamp;
             if (keep && seg.segmentParent != null && !_roots.Contains(seg.segmentParent))
             {
                 _roots.Add(seg.segmentParent);
@@ -834,7 +833,7 @@ public class Plugin : BaseUnityPlugin
         foreach (var s in map.segments)
         {
             if (s == null) continue;
-            if ((int)s.biome == 8) return s.segmentParent;
+            if (s.biome == Biome.BiomeType.Swamp) return s.segmentParent;
         }
         return null;
     }
@@ -1785,10 +1784,10 @@ public class Plugin : BaseUnityPlugin
 
     internal static bool BiomeHasVariant(int biome)
     {
-        // These raw ints must agree with the VariantCnMap keys and the Mesa/Roots checks in
+        // These biomes must agree with the VariantCnMap keys and the Mesa/Roots checks in
         // CollectChosenVariantName.
-        int b = biome; // Biome.BiomeType 原始 int：0 Shore·1 Tropics·2 Alpine·6 Mesa·7 Roots
-        return b == 0 || b == 1 || b == 2 || b == 6 || b == 7;
+        return biome == (int)Biome.BiomeType.Shore || biome == (int)Biome.BiomeType.Tropics || biome == (int)Biome.BiomeType.Alpine
+            || biome == (int)Biome.BiomeType.Mesa || biome == (int)Biome.BiomeType.Roots;
     }
 
     private void RebuildToday(MapHandler map)
