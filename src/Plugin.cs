@@ -94,8 +94,6 @@ public class Plugin : BaseUnityPlugin
     private string _todayExportSig = "";
     private bool _todayAligned;
 
-    internal string _mapSortingDetailCn => _todayDetailCn;
-
     private class TodaySeg
     {
         /// <summary>
@@ -890,7 +888,7 @@ public class Plugin : BaseUnityPlugin
             GUILayout.BeginVertical("box");
             GUILayout.Label("<b>PEAK Finder</b>");
             GUILayout.Label("地图: " + (string.IsNullOrEmpty(_mapName) ? "-" : _mapName) + "   " + _status);
-            string mapDisplay = _mapSortingDetailCn.Length > 0 ? _mapSortingDetailCn : _mapSortingCn;
+            string mapDisplay = _todayDetailCn.Length > 0 ? _todayDetailCn : _mapSortingCn;
             if (mapDisplay.Length > 0) GUILayout.Label("今日: " + mapDisplay + "（" + _mapSegCount + "段）");
             foreach (var cat in _categories)
             {
@@ -1601,7 +1599,7 @@ public class Plugin : BaseUnityPlugin
             txt.AppendLine("日期: " + dateKey);
             txt.AppendLine("生成时间: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             txt.AppendLine("山峰排序(中文): " + _mapSortingCn);
-            if (_mapSortingDetailCn.Length > 0) txt.AppendLine("山峰排序(含变体): " + _mapSortingDetailCn);
+            if (_todayDetailCn.Length > 0) txt.AppendLine("山峰排序(含变体): " + _todayDetailCn);
             txt.AppendLine("山峰排序(英文): " + _mapSortingEn);
             txt.AppendLine("小丑行李数量: " + _clownHits.Count);
             txt.AppendLine("");
@@ -1623,7 +1621,7 @@ public class Plugin : BaseUnityPlugin
             j.Append("{\"date\":\"" + DateTime.Now.ToString("M月d日") + "\",");
             j.Append("\"map\":\"" + JsonEsc(_mapSortingEn) + "\",");
             j.Append("\"MapSorting\":\"" + JsonEsc(_mapSortingCn) + "\",");
-            if (_mapSortingDetailCn.Length > 0) j.Append("\"MapSortingDetail\":\"" + JsonEsc(_mapSortingDetailCn) + "\",");
+            if (_todayDetailCn.Length > 0) j.Append("\"MapSortingDetail\":\"" + JsonEsc(_todayDetailCn) + "\",");
             j.Append("\"num\":" + _clownHits.Count + ",");
             var segs = new StringBuilder();
             bool firstSeg = true;
@@ -2039,7 +2037,7 @@ public class Plugin : BaseUnityPlugin
             j.Append("{\"date\":\"" + DateTime.Now.ToString("M月d日") + "\",");
             j.Append("\"level\":\"" + JsonEsc(SafeFileName(map.gameObject.scene.name)) + "\","); // 场景名
             j.Append("\"map\":\"" + JsonEsc(BuildDetailCanons()) + "\",");
-            j.Append("\"MapSorting\":\"" + JsonEsc(_mapSortingDetailCn.Length > 0 ? _mapSortingDetailCn : _mapSortingCn) + "\",");
+            j.Append("\"MapSorting\":\"" + JsonEsc(_todayDetailCn.Length > 0 ? _todayDetailCn : _mapSortingCn) + "\",");
             j.Append("\"num\":" + _today.Count + ",");
             j.Append("\"segments\":[");
             bool first = true;
@@ -2059,7 +2057,7 @@ public class Plugin : BaseUnityPlugin
             string json = j.ToString();
             System.IO.File.WriteAllText(file + ".json", json, new UTF8Encoding(false));
             System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "today_map_latest.json"), json, new UTF8Encoding(false));
-            Logger.LogInfo("[PEAKFinder] 今日地图详情已导出: " + file + ".json" + (_mapSortingDetailCn.Length > 0 ? "（" + _mapSortingDetailCn + "）" : ""));
+            Logger.LogInfo("[PEAKFinder] 今日地图详情已导出: " + file + ".json" + (_todayDetailCn.Length > 0 ? "（" + _todayDetailCn + "）" : ""));
         }
         catch (Exception e)
         {
