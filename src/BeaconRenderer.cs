@@ -50,13 +50,12 @@ public class BeaconRenderer : MonoBehaviour
         GL.PushMatrix();
         GL.Begin(GL.LINES);
         GL.Color(color);
-        float h = height;
-        foreach (Vector3 targetXZ in targets)
+        foreach (Vector3 target in targets)
         {
             // With height 150, a target at (10, 0, 5) gets its tip at (10, 150, 5), and the barbs
             // span 6 units on X and Z.
-            Vector3 tip = targetXZ + new Vector3(0, h, 0);
-            GL.Vertex(targetXZ); GL.Vertex(tip);
+            Vector3 tip = target + new Vector3(0, height, 0);
+            GL.Vertex(target); GL.Vertex(tip);
             // Small horizontal barbs so the top reads clearly
             GL.Vertex(tip + new Vector3(-3, 0, 0)); GL.Vertex(tip + new Vector3(3, 0, 0));
             GL.Vertex(tip + new Vector3(0, 0, -3)); GL.Vertex(tip + new Vector3(0, 0, 3));

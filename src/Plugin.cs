@@ -1117,7 +1117,7 @@ public class Plugin : BaseUnityPlugin
         if (_climbLoaded && ReferenceEquals(_mphMap, map)) return;
         _mphMap = map;
         _climbLoaded = false;
-        if (map == null) { _climbLoaded = false; _climbNames.Clear(); return; }
+        if (map == null) { _climbNames.Clear(); return; }
         try
         {
             _climbNames.Clear();
@@ -1133,8 +1133,8 @@ public class Plugin : BaseUnityPlugin
                 if (title.Length == 0) { try { title = pp.localizedTitle ?? ""; } catch { } }
                 // BiomeEn returns unknown titles trimmed but unchanged, so they stay in the
                 // sequence. Only empty titles are dropped.
-                var cn = BiomeEn(title);
-                if (cn.Length > 0) _climbNames.Add(cn);
+                var canon = BiomeEn(title);
+                if (canon.Length > 0) _climbNames.Add(canon);
             }
             _climbLoaded = _climbNames.Count > 0;
         }
@@ -1174,8 +1174,8 @@ public class Plugin : BaseUnityPlugin
             {
                 // A root name that cleans to a known name wins over the biome enum. Unknown
                 // results give "" so callers fall back.
-                var cn = CleanRootName(go.name);
-                if (cn.Length > 0 && IsKnownCanon(cn)) return BiomeEn(cn);
+                var name = CleanRootName(go.name);
+                if (name.Length > 0 && IsKnownCanon(name)) return BiomeEn(name);
             }
         }
         catch { }
@@ -1260,9 +1260,8 @@ public class Plugin : BaseUnityPlugin
             var en = new StringBuilder();
             foreach (var b in _climbNames)
             {
-                var ccn = BiomeCn(b);
                 if (cn.Length > 0) cn.Append("，");
-                cn.Append(ccn);
+                cn.Append(BiomeCn(b));
                 if (en.Length > 0) en.Append(">");
                 en.Append(b);
                 _mapSegCount++;
@@ -1281,12 +1280,10 @@ public class Plugin : BaseUnityPlugin
             if (s == null) continue;
             string biome = BiomeName(s);
             if (biome.Length == 0) continue;
-            string cn2 = BiomeCn(biome);
-            string en2 = BiomeEn(biome);
             if (cnB.Length > 0) cnB.Append("，");
-            cnB.Append(cn2);
+            cnB.Append(BiomeCn(biome));
             if (enB.Length > 0) enB.Append(">");
-            enB.Append(en2);
+            enB.Append(BiomeEn(biome));
             _mapSegCount++;
         }
         _mapSortingCn = cnB.ToString();
@@ -1335,13 +1332,13 @@ public class Plugin : BaseUnityPlugin
                 if (!l.gameObject.scene.IsValid()) continue;
 
                 // 名字里带 clown 才算小丑行李
-                string lower = "";
+                string text = "";
                 // The text tested for "clown" joins displayName, the object name and GetName(),
                 // each read guarded on its own. A throwing getter only drops that part.
-                try { lower += l.displayName; } catch { }
-                try { lower = lower + " " + l.gameObject.name; } catch { }
-                try { lower = lower + " " + l.GetName(); } catch { }
-                if (!lower.ToLowerInvariant().Contains("clown")) continue;
+                try { text += l.displayName; } catch { }
+                try { text = text + " " + l.gameObject.name; } catch { }
+                try { text = text + " " + l.GetName(); } catch { }
+                if (!text.ToLowerInvariant().Contains("clown")) continue;
 
                 var hit = new LuggageHit();
                 try
@@ -1913,8 +1910,8 @@ public class Plugin : BaseUnityPlugin
             }
             // 确定性优先级：已知名字 > Default > 任意
             var known = biome == (int)Biome.BiomeType.Mesa ? MesaKnownVariants : RootsKnownVariants;
-            foreach (var cn in cands) if (known.Contains(CleanVariant(biome, cn))) return CleanVariant(biome, cn);
-            foreach (var cn in cands) if (cn.Equals("Default", StringComparison.Ordinal)) return CleanVariant(biome, cn);
+            foreach (var candidate in cands) if (known.Contains(CleanVariant(biome, candidate))) return CleanVariant(biome, candidate);
+            foreach (var candidate in cands) if (candidate.Equals("Default", StringComparison.Ordinal)) return CleanVariant(biome, candidate);
             if (cands.Count == 0) return null;
             return CleanVariant(biome, cands[0]);
         }
