@@ -800,7 +800,7 @@ public class Plugin : BaseUnityPlugin
         // 拼入 JesterBells（与已有点距离过近的跳过）
         if (_includeJesterBells.Value)
         {
-            foreach (var jb in Resources.FindObjectsOfTypeAll<Peak.JesterBells>())
+            foreach (var jb in Resources.FindObjectsOfTypeAll<JesterBells>())
             {
                 if (jb == null || jb.gameObject == null) continue;
                 var go = jb.gameObject;
