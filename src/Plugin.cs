@@ -660,7 +660,7 @@ public class Plugin : BaseUnityPlugin
         foreach (var seg in map.segments)
         {
             if (seg == null) continue;
-            // Swamp (biome 8) is the swamp/gloom biome, the one FindGloomSegmentRoot looks for.
+            // Swamp is the gloom biome, the one FindGloomSegmentRoot looks for.
             bool keep = !_swampOnly.Value || seg.biome == Biome.BiomeType.Swamp;
             if (keep && seg.segmentParent != null && !_roots.Contains(seg.segmentParent))
             {
